@@ -27,7 +27,7 @@ using Resto.Front.Api.ZennoRa.Helpers;
 using Resto.Front.Api.ZennoRa.Models;
 using Resto.Front.Api.ZennoRa.Properties;
 using Resto.Front.Api.Plugins.Common.Helpers;
-using Resto.Front.Api.Plugins.Common.Logger;
+using Resto.Front.Api.ZennoRa.Logger;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;

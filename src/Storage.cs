@@ -7,13 +7,12 @@
  * background task.
  */
 using System;
-using Resto.Front.Api.Data.View;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using System.IO;
 using Resto.Front.Api.ZennoRa.Models;
-using Resto.Front.Api.Plugins.Common.Logger;
+using Resto.Front.Api.ZennoRa.Logger;
 
 namespace Resto.Front.Api.ZennoRa
 {
@@ -83,7 +82,7 @@ namespace Resto.Front.Api.ZennoRa
         }
     }
 
-    public class ListStorage<T> where T : IStorageItem
+    public class ListStorage<T> where T : Models.IStorageItem
     {
         private Storage<List<T>> storage;
 

@@ -10,7 +10,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.ZennoRa.Models;
-using Resto.Front.Api.Plugins.Common.Logger;
+using Resto.Front.Api.ZennoRa.Logger;
 using System;
 using System.Collections.Generic;
 using System.IO;

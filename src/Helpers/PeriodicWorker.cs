@@ -8,7 +8,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Resto.Front.Api.Plugins.Common.Logger;
+using Resto.Front.Api.ZennoRa.Logger;
 
 namespace Resto.Front.Api.ZennoRa.Helpers
 {

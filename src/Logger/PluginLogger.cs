@@ -35,6 +35,14 @@ namespace Resto.Front.Api.ZennoRa.Logger
         }
 
         /// <summary>
+        /// A null id leaves the message bare, as a null order does.
+        /// </summary>
+        public void InfoOrder(string message, Guid? orderId, [CallerMemberName] string caller = "")
+        {
+            PluginContext.Log.Info($"[{_className}:{caller}] {(orderId.HasValue ? BuildMessageWithOrderId(message, orderId.Value) : message)}");
+        }
+
+        /// <summary>
         /// With an IOrder the tag also carries the order number, as "O #number-id". A null order
         /// leaves the message bare.
         /// </summary>
@@ -193,6 +201,14 @@ namespace Resto.Front.Api.ZennoRa.Logger
             else
                 PluginContext.Log.Error($"[{_className}:{caller}] {BuildMessageWithOrderId(message, orderId)}", ex);
 
+        }
+
+        public void ErrorOrder(string message, Guid? orderId, Exception ex, [CallerMemberName] string caller = "")
+        {
+            if (orderId.HasValue)
+                ErrorOrder(message, orderId.Value, ex, caller);
+            else
+                Error(message, ex, caller);
         }
 
         public void ErrorKOrder(string message, Data.Kitchen.IKitchenOrder order, Exception ex, [CallerMemberName] string caller = "")

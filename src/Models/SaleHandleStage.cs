@@ -1,4 +1,4 @@
-namespace Resto.Front.Api.ZennoRa.Models
+namespace Resto.Front.Api.ZennoRa.Enums
 {
     public enum SaleHandleStage
     {
