@@ -123,9 +123,9 @@ namespace Resto.Front.Api.ZennoRa
             // 00:00, and the first run fetches from 23:59 yesterday.
             if (today > Settings.Default.last_update)
             {
-                Settings.Default.last_update = today;
-
                 _logger.Info($"Update settings by {nameof(Settings.Default.last_update)} change. {Settings.Default.last_update} -> {today}");
+
+                Settings.Default.last_update = today;
                 Settings.Default.Save();
             }
 

@@ -40,7 +40,9 @@ namespace Resto.Front.Api.Data.Orders
 {
     public enum OrderStatus
     {
-        New
+        New,
+        Closed,
+        Deleted
     }
 
     public interface IOrder
