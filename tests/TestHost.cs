@@ -90,9 +90,7 @@ namespace Resto.Front.Api.ZennoRa.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             new Thread(() => TewoServer.Program.Main(new[] { port.ToString(), data })) { IsBackground = true }.Start();
-            while (!Wait(() => new TcpClient("127.0.0.1", port).Connected))
-            {
-            }
+            Wait(() => new TcpClient("127.0.0.1", port).Connected);
 
             var config = Path.Combine(folder, "Resto.Front.Api.ZennoRa.dll.config");
             File.WriteAllText(config, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resto.Front.Api.ZennoRa.dll.config")).Replace("127.0.0.1:5080", "127.0.0.1:" + port));
