@@ -748,11 +748,11 @@ namespace Resto.Front.Api.ZennoRa
 
                 _logger.Info($"Success: {handled.Success}, Error: {handled.Errors}");
 
-                // last_update advances only after HandleSalesInRange returns, and an exception
-                // skips this, so the next run asks again from the old value. It takes the time
-                // captured before the fetch, so sales arriving during the fetch fall into the next
-                // window.
-                Settings.Default.last_update = to;
+                // last_update advances only after HandleSalesInRange returns with every device
+                // fetched; an exception or a device's fetch error keeps the old value, so the next
+                // run asks again from it. It takes the time captured before the fetch, so sales
+                // arriving during the fetch fall into the next window.
+                Settings.Default.last_update = handled.Failed ? from : to;
                 Settings.Default.Save();
             }
             catch (Exception ex)
@@ -796,29 +796,31 @@ namespace Resto.Front.Api.ZennoRa
         }
 
         /* Common functions */
-        private (int Success, int Errors) HandleSalesInRange(DateTime from, DateTime to, ICredentials user)
+        private (int Success, int Errors, bool Failed) HandleSalesInRange(DateTime from, DateTime to, ICredentials user)
         {
             // Sums the per-device counts over the devices from settings: device A with 3 and 1 and
             // device B with 2 and 0 give 5 and 1.
             int success = 0,
                 error = 0;
+            var failed = false;
             _logger.Info($"Handle sales from: {from}, to: {to}");
 
             foreach (var item in devicesPaymentTypes)
             {
-                var (s, e) = HandleDeviceSales(item.Key, from, to, user);
+                var (s, e, f) = HandleDeviceSales(item.Key, from, to, user);
                 success += s;
                 error += e;
+                failed |= f;
             }
 
-            return (success, error);
+            return (success, error, failed);
         }
 
         /// <summary>
         /// A fetch error and an empty result both return 0 and 0, so in the totals a failing device
-        /// looks the same as one without sales.
+        /// looks the same as one without sales; only Failed tells them apart.
         /// </summary>
-        private (int Success, int Errors) HandleDeviceSales(string device, DateTime from, DateTime to, ICredentials user)
+        private (int Success, int Errors, bool Failed) HandleDeviceSales(string device, DateTime from, DateTime to, ICredentials user)
         {
             _logger.Info("Device: " + device);
 
@@ -829,13 +831,13 @@ namespace Resto.Front.Api.ZennoRa
             if (!string.IsNullOrEmpty(getSalesError))
             {
                 _logger.Info("Skip for device '" + device + "' because of error: " + getSalesError);
-                return (success, error);
+                return (success, error, true);
             }
 
             if (sales == null || sales.Count == 0)
             {
                 _logger.Info("Skip for device '" + device + "' because sales from tewo is empty");
-                return (success, error);
+                return (success, error, false);
             }
 
             foreach (var sale in sales)
@@ -856,7 +858,7 @@ namespace Resto.Front.Api.ZennoRa
                 }
             }
 
-            return (success, error);
+            return (success, error, false);
         }
 
         /// <summary>
@@ -868,6 +870,7 @@ namespace Resto.Front.Api.ZennoRa
         private bool? HandleSale(string device, TewoSale sale, ICredentials user)
         {
             var res = default(bool?);
+            var claimed = false;
             IOrder order = null;
 
             var stage = SaleHandleStage.Default;
@@ -895,6 +898,7 @@ namespace Resto.Front.Api.ZennoRa
                     else
                     {
                         handlingSales.Add(sale.id);
+                        claimed = true;
                     }
                 }
 
@@ -1088,8 +1092,12 @@ namespace Resto.Front.Api.ZennoRa
 
                 lock (_handlingSalesLock)
                 {
-                    // The claim is released on every exit so the sale can be handled again later.
-                    handlingSales.Remove(sale.id);
+                    // The claim is released on every exit that took it, so the sale can be handled
+                    // again later; a call that found it in progress leaves the other call's claim.
+                    if (claimed)
+                    {
+                        handlingSales.Remove(sale.id);
+                    }
                 }
             }
         }
@@ -1103,6 +1111,7 @@ namespace Resto.Front.Api.ZennoRa
         private bool HandleErrorSale(ErrorSalesStorageItem errorStorageSale, ICredentials user)
         {
             var res = false;
+            var claimed = false;
             IOrder order = null;
 
             var sale = errorStorageSale.Sale;
@@ -1120,6 +1129,7 @@ namespace Resto.Front.Api.ZennoRa
                     else
                     {
                         handlingSales.Add(sale.id);
+                        claimed = true;
                     }
                 }
 
@@ -1183,7 +1193,10 @@ namespace Resto.Front.Api.ZennoRa
                         // reuses this order instead of creating another.
                         errorStorageSale.OrderId = order.Id;
                         errorStorageSale.Stage = SaleHandleStage.OrderCreated;
-                        _errorSalesStorage.Save();
+                        lock (_errorSalesSync)
+                        {
+                            _errorSalesStorage.Save();
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -1216,7 +1229,10 @@ namespace Resto.Front.Api.ZennoRa
                             // Marked and saved right after the payment item, so a later PayOrder
                             // failure resumes at paying instead of adding a second payment.
                             errorStorageSale.Stage = SaleHandleStage.PaymentAdded;
-                            _errorSalesStorage.Save();
+                            lock (_errorSalesSync)
+                            {
+                                _errorSalesStorage.Save();
+                            }
 
                             break;
                         }
@@ -1258,7 +1274,10 @@ namespace Resto.Front.Api.ZennoRa
                         // before deleting the order, so the next run creates a new order.
                         errorStorageSale.OrderId = null;
                         errorStorageSale.Stage = SaleHandleStage.Default;
-                        _errorSalesStorage.Save();
+                        lock (_errorSalesSync)
+                        {
+                            _errorSalesStorage.Save();
+                        }
 
                         try
                         {
@@ -1300,7 +1319,10 @@ namespace Resto.Front.Api.ZennoRa
 
                 lock (_handlingSalesLock)
                 {
-                    handlingSales.Remove(errorStorageSale.Sale.id);
+                    if (claimed)
+                    {
+                        handlingSales.Remove(errorStorageSale.Sale.id);
+                    }
                 }
             }
         }

@@ -3,7 +3,7 @@
  * the returned token object. GetSales logs in again on every call, then downloads the beverage
  * sales export for one device and date range, sending that token as a bearer header. Send and Get
  * share URL joining and header setup: Send turns failures into a message in its error output,
- * while Get only returns null. Every request and response body written to the log first passes
+ * while Get only returns null, which GetSales turns into the same no-connection message. Every request and response body written to the log first passes
  * through SanitizeForLog, which masks values under the key names in SensitiveFieldNames, matched
  * without regard to case.
  */
@@ -104,6 +104,11 @@ namespace Resto.Front.Api.ZennoRa
             // Only the token field of the login result is used; jwt and access_key are ignored
             // here.
             var response = Get(url, token.token);
+            if (response == null) // запрос продаж не удался
+            {
+                error = "Отсутствует подключение по указанному адресу";
+                return null;
+            }
 
             var obj = JsonConvert.DeserializeObject<List<TewoSale>>(response);
             return obj;

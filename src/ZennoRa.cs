@@ -225,7 +225,7 @@ namespace Resto.Front.Api.ZennoRa
 
 				// The end date is made exclusive by moving to the next midnight, so the whole
 				// selected last day is included.
-				var (success, error) = HandleSalesInRange(dateFrom.Value.Date, dateTo.Value.Date.AddDays(1), user);
+				var (success, error, _) = HandleSalesInRange(dateFrom.Value.Date, dateTo.Value.Date.AddDays(1), user);
 				ctx.Item1.ShowOkPopup("Jaldaria",
 					$"Заказов обработано: {success}, Ошибок: {error}");
 			}
@@ -249,7 +249,7 @@ namespace Resto.Front.Api.ZennoRa
 			
 			try
 			{
-				var (success, error) = HandleSalesInRange(DateTime.Now.Date, DateTime.Now, user);
+				var (success, error, _) = HandleSalesInRange(DateTime.Now.Date, DateTime.Now, user);
 				ctx.Item1.ShowOkPopup("Jaldaria", $"Заказов обработано: {success}, Ошибок: {error}");
 			}
 			catch (Exception e)
@@ -296,7 +296,7 @@ namespace Resto.Front.Api.ZennoRa
 					return result;
 				}
 
-				var (success, error) = HandleSalesInRange(dateFrom, dateTo, user);
+				var (success, error, _) = HandleSalesInRange(dateFrom, dateTo, user);
 				result = Newtonsoft.Json.JsonConvert.SerializeObject(
 					new HandleSalesExtOperationResponse
 					{
@@ -467,22 +467,22 @@ namespace Resto.Front.Api.ZennoRa
 			
 			_logger.InfoCallerOnly();
 			// If no worker exists yet, CompareExchange installs the new one. Otherwise the
-			// existing worker is disposed and replaced, so a second session opening does not leave
-			// two workers running.
-			if (Interlocked.CompareExchange(ref _salesWorker, new PeriodicWorker(HandleSalesBackgroundProcess,
-				    (int)Settings.Default.timeout.TotalMilliseconds, periodicExecution: false, doExecution: true), null) != null)
+			// existing worker is disposed and replaced by that same new one, so a second session
+			// opening does not leave two workers running.
+			var salesWorker = new PeriodicWorker(HandleSalesBackgroundProcess,
+				    (int)Settings.Default.timeout.TotalMilliseconds, periodicExecution: false, doExecution: true);
+			if (Interlocked.CompareExchange(ref _salesWorker, salesWorker, null) != null)
 			{
 				_salesWorker?.Dispose();   
-				_salesWorker = new PeriodicWorker(HandleSalesBackgroundProcess, 
-					(int)Settings.Default.timeout.TotalMilliseconds, periodicExecution: false, doExecution: true);
+				_salesWorker = salesWorker;
 			}
 			
-			if (Interlocked.CompareExchange(ref _errorSalesWorker, new PeriodicWorker(HandleErrorSalesBackgroundProcess, 
-				    (int)TimeSpan.FromMinutes(5).TotalMilliseconds, periodicExecution: false, doExecution: true), null) != null)
+			var errorSalesWorker = new PeriodicWorker(HandleErrorSalesBackgroundProcess, 
+				    (int)TimeSpan.FromMinutes(5).TotalMilliseconds, periodicExecution: false, doExecution: true);
+			if (Interlocked.CompareExchange(ref _errorSalesWorker, errorSalesWorker, null) != null)
 			{
 				_errorSalesWorker?.Dispose();   
-				_errorSalesWorker = new PeriodicWorker(HandleErrorSalesBackgroundProcess, 
-					(int)TimeSpan.FromMinutes(5).TotalMilliseconds, periodicExecution: false, doExecution: true);
+				_errorSalesWorker = errorSalesWorker;
 			}
 		}
 
@@ -519,12 +519,12 @@ namespace Resto.Front.Api.ZennoRa
 				var from = Settings.Default.last_update;
 				var to = DateTime.Now;
 
-				var (success, error) = HandleSalesInRange(from.AddMinutes(-1), to.AddMinutes(1), user);
+				var (success, error, failed) = HandleSalesInRange(from.AddMinutes(-1), to.AddMinutes(1), user);
 				_logger.Info($"Success: {success}, Error: {error}");
 
-				// The high-water mark advances only when HandleSalesInRange did not throw. Sales
-				// that failed individually are already in the error storage.
-				Settings.Default.last_update = to;
+				// The high-water mark advances only when HandleSalesInRange did not throw and every
+				// device was fetched. Sales that failed individually are already in the error storage.
+				Settings.Default.last_update = failed ? from : to;
 				Settings.Default.Save();
 			}
 			catch (Exception e)
@@ -566,41 +566,43 @@ namespace Resto.Front.Api.ZennoRa
 		#endregion
 
 
-		private (int, int) HandleSalesInRange(DateTime from, DateTime to, ICredentials user)
+		private (int, int, bool) HandleSalesInRange(DateTime from, DateTime to, ICredentials user)
 		{
 			var success = 0;
 			var error = 0;
+			var failed = false;
 			
 			_logger.Info($"Handle sales from: {from}, to: {to}");
 			foreach (var paymentType in devicesPaymentTypes)
 			{
-				var (s, e) = HandleDeviceSales(paymentType.Key, from, to, user);
+				var (s, e, f) = HandleDeviceSales(paymentType.Key, from, to, user);
 				success += s;
 				error += e;
+				failed |= f;
 			}
 			
-			return (success, error);
+			return (success, error, failed);
 		}
 		
-		private (int, int) HandleDeviceSales(string device, DateTime from, DateTime to, ICredentials user)
+		private (int, int, bool) HandleDeviceSales(string device, DateTime from, DateTime to, ICredentials user)
 		{
 			_logger.Info($"Device: {device}");
 			var success = 0;
 			var error = 0;
 
 			// A service error for one device skips only that device. The other devices in
-			// HandleSalesInRange are still processed.
+			// HandleSalesInRange are still processed, and the third value reports the skip.
 			var sales = tewo.GetSales(from, to, device, out var tewoError);
 			if (!string.IsNullOrEmpty(tewoError))
 			{
 				_logger.Info($"Skip for device '{device}' because of error: {tewoError}");
-				return (success, error);
+				return (success, error, true);
 			}
 			
 			 if (sales is null || sales.Count ==0)
 			 {
 				 _logger.Info($"Skip for device '{device}' because sales from tewo is empty");
-				 return (success, error);
+				 return (success, error, false);
 			 }
 			
 			foreach (var sale in sales)
@@ -619,7 +621,7 @@ namespace Resto.Front.Api.ZennoRa
 				}
 			}
 
-			return (success, error);
+			return (success, error, false);
 		}
 
 		
@@ -632,6 +634,7 @@ namespace Resto.Front.Api.ZennoRa
 		private bool? HandleSale(string device, TewoSale sale, ICredentials user)
 		{
 			bool? handled = null;
+			var claimed = false;
 			IOrder order = null;
 			var saleHandleStage = SaleHandleStage.Default;
 			
@@ -652,6 +655,7 @@ namespace Resto.Front.Api.ZennoRa
 					}
 
 					handlingSales.Add(sale.id);
+					claimed = true;
 				}
 				
 				// проверка на то, обработана ли продажа ранее
@@ -813,7 +817,11 @@ namespace Resto.Front.Api.ZennoRa
 				
 				lock (_handlingSalesLock)
 				{
-					handlingSales.Remove(sale.id);	
+					// Only a call that took the claim releases it.
+					if (claimed)
+					{
+						handlingSales.Remove(sale.id);	
+					}
 				}
 			}
 			
@@ -830,6 +838,7 @@ namespace Resto.Front.Api.ZennoRa
 		private bool HandleErrorSale(ErrorSalesStorageItem errorStorageSale, ICredentials user)
 		{
 			var handled = false;
+			var claimed = false;
 			IOrder order = null;
 			var sale = errorStorageSale.Sale;
 			
@@ -847,6 +856,7 @@ namespace Resto.Front.Api.ZennoRa
 					}
 
 					handlingSales.Add(sale.id);
+					claimed = true;
 				}
 				
 				// проверка на то, обработана ли продажа ранее
@@ -901,9 +911,12 @@ namespace Resto.Front.Api.ZennoRa
 
 						errorStorageSale.OrderId = order.Id;
 						errorStorageSale.Stage = SaleHandleStage.OrderCreated;
-						// This Save runs outside _errorSalesSync. errorStorageSale belongs to the
+						// This Save runs under _errorSalesSync. errorStorageSale belongs to the
 						// storage's own list, because the worker copied only the references.
-						_errorSalesStorage.Save();
+						lock (_errorSalesSync)
+						{
+							_errorSalesStorage.Save();
+						}
 					}
 					catch (Exception e)
 					{
@@ -926,7 +939,10 @@ namespace Resto.Front.Api.ZennoRa
 								new CardPaymentItemAdditionalData { CardNumber = sale.card_num },
 								paymentType, PluginContext.Operations.GetOrderById(order.Id), user);
 							errorStorageSale.Stage = SaleHandleStage.PaymentAdded;
-							_errorSalesStorage.Save();
+							lock (_errorSalesSync)
+							{
+								_errorSalesStorage.Save();
+							}
 							break;
 						}
 						catch (EntityModifiedException e)
@@ -967,7 +983,10 @@ namespace Resto.Front.Api.ZennoRa
 						// the next run creates a fresh order after this one is deleted.
 						errorStorageSale.OrderId = null;
 						errorStorageSale.Stage = SaleHandleStage.Default;
-						_errorSalesStorage.Save();
+						lock (_errorSalesSync)
+						{
+							_errorSalesStorage.Save();
+						}
 						try
 						{
 							PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(order.Id), user);
@@ -1001,7 +1020,10 @@ namespace Resto.Front.Api.ZennoRa
 				
 				lock (_handlingSalesLock)
 				{
-					handlingSales.Remove(errorStorageSale.Sale.id);	
+					if (claimed)
+					{
+						handlingSales.Remove(errorStorageSale.Sale.id);	
+					}
 				}
 			}
 			

@@ -122,7 +122,7 @@ namespace Resto.Front.Api.ZennoRa.Tests
         /// <summary>
         /// The TeWo replacement's data: user zennora with the given password, and these sales.
         /// </summary>
-        public static void Serve(TewoSale[] sales, string password = "coffee")
+        public static void Serve(object[] sales, string password = "coffee")
         {
             File.WriteAllText(tewoData, JsonConvert.SerializeObject(new { users = new[] { new { username = "zennora", password } }, sales }));
         }

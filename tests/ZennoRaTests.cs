@@ -10,12 +10,15 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.FrontHost;
 using Resto.Front.Api.ZennoRa.Enums;
+using Resto.Front.Api.ZennoRa.Helpers;
 using Resto.Front.Api.ZennoRa.Models;
 using Resto.Front.Api.ZennoRa.Properties;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static Resto.Front.Api.ZennoRa.Tests.TestHost;
 
@@ -34,6 +37,27 @@ namespace Resto.Front.Api.ZennoRa.Tests
         {
             PaymentAttempts++;
             throw new EntityModifiedException("Order was changed");
+        }
+    }
+
+    /// <summary>
+    /// A front whose first payment item waits until the test releases it.
+    /// </summary>
+    public class BlockingFront : Front, IOperationService
+    {
+        public ManualResetEventSlim Entered { get; } = new ManualResetEventSlim();
+
+        public ManualResetEventSlim Release { get; } = new ManualResetEventSlim();
+
+        public new void AddPaymentItem(decimal sum, CardPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, ICredentials credentials)
+        {
+            if (!Entered.IsSet)
+            {
+                Entered.Set();
+                Release.Wait();
+            }
+
+            base.AddPaymentItem(sum, additionalData, paymentType, order, credentials);
         }
     }
 
@@ -83,12 +107,33 @@ namespace Resto.Front.Api.ZennoRa.Tests
                 front.CloseSession(null);
                 Assert.True(Wait(() => Log.Has("HandleSalesBackgroundProcess completed") && Log.Has("HandleErrorSalesBackgroundProcess completed")));
             }
+
+            // A worker started again right after a stop runs again.
+            var runs = 0;
+            var worker = new PeriodicWorker(() => Interlocked.Increment(ref runs), 60000);
+            Assert.True(Wait(() => runs == 1));
+            worker.StopPeriodicWork();
+            worker.StartPeriodicWork();
+            Assert.True(Wait(() => runs == 2));
+            worker.Dispose();
         }
 
         [Fact]
         public void SalesWorkerTurnsFetchedSalesIntoPaidOrdersAndAdvancesLastUpdate()
         {
+            // A device whose sales request fails keeps last_update, so the next run asks again.
             var front = NewFront(sessionOpen: true);
+            Serve(new object[] { new { id = 19, machine_id = 71, date = "today" } });
+            Settings.Default.last_update = today;
+            using (new ZennoRa())
+            {
+                Assert.True(Wait(() => Log.Has("Success: 0, Error: 0")));
+            }
+
+            Assert.True(Wait(() => Log.Has("HandleSalesBackgroundProcess completed")));
+            Assert.Equal(today, Settings.Default.last_update);
+
+            front = NewFront(sessionOpen: true);
             Serve(Sale(20, 71, 343, today), Sale(21, 210, 409, today));
             Settings.Default.last_update = today;
 
@@ -227,9 +272,9 @@ namespace Resto.Front.Api.ZennoRa.Tests
         }
 
         [Fact]
-        public void SalesAlreadyHandledOrAlreadyFailedAreSkipped()
+        public void SalesAlreadyHandledFailedOrInProgressAreSkipped()
         {
-            var front = NewFront();
+            var front = NewFront<BlockingFront>();
             Write(front, "sales.json", new[] { Sale(80, 71, 343, today) });
             Write(front, "error.json", new[] { new ErrorSalesStorageItem { Sale = Sale(81, 71, 343, today) } });
             Serve(Sale(80, 71, 343, today), Sale(81, 71, 343, today));
@@ -241,6 +286,16 @@ namespace Resto.Front.Api.ZennoRa.Tests
                 Assert.Equal(0, (int)answer["data"]["success"] + (int)answer["data"]["errors"]);
                 Assert.Single(front.Orders);
                 Assert.Single(Read<List<ErrorSalesStorageItem>>(front, "error.json"));
+
+                // While one call pays sale 82, a second skips it and leaves it claimed for a third.
+                Serve(Sale(82, 71, 343, today));
+                var first = Task.Run(() => Call(front, "LoadSales", "{}"));
+                Assert.True(front.Entered.Wait(20000));
+                Call(front, "LoadSales", "{}");
+                Call(front, "LoadSales", "{}");
+                front.Release.Set();
+                first.Wait();
+                Assert.Single(Paid(front));
             }
         }
 
@@ -302,7 +357,7 @@ namespace Resto.Front.Api.ZennoRa.Tests
         }
 
         [Fact]
-        public void RefusedTewoLoginGivesNoOrders()
+        public void RefusedTewoLoginGivesNoOrdersAndAFailedSalesRequestSkipsOnlyItsDevice()
         {
             var front = NewFront();
             Serve(new[] { Sale(120, 71, 343, today) }, "other");
@@ -313,6 +368,12 @@ namespace Resto.Front.Api.ZennoRa.Tests
 
                 Assert.Equal(0, (int)answer["data"]["success"] + (int)answer["data"]["errors"]);
                 Assert.Single(front.Orders);
+
+                // The TeWo replacement fails device 71's export on a sale it can't read.
+                Serve(new object[] { new { id = 121, machine_id = 71, date = "today" }, Sale(122, 210, 409, today) });
+                answer = JObject.Parse(Call(front, "LoadSales", "{}"));
+                Assert.True((bool)answer["success"]);
+                Assert.Equal("409", Paid(front).Single().Items.Single().Product.Number);
             }
         }
 

@@ -1,9 +1,10 @@
 /*
  * Runs one action repeatedly on a background task, pausing CheckInterval milliseconds after each
- * run finishes, so runs of one worker never overlap. The _running flag is set and cleared with
- * Interlocked, which makes a repeated start a no-op. Stopping cancels the token source. A
- * continuation then disposes the source, clears it and resets the flag so the worker can be
- * started again.
+ * run finishes, so runs of one loop never overlap. The _running flag is set and cleared with
+ * Interlocked, which makes a repeated start a no-op. Stopping takes and cancels the loop's token
+ * source and resets the flag, so the worker can be started again at once while the old loop ends
+ * on its own. A loop that ends without a stop has its continuation dispose the source, clear it
+ * and reset the flag.
  */
 using System;
 using System.Threading;
@@ -87,7 +88,8 @@ namespace Resto.Front.Api.ZennoRa.Helpers
                 _tokenSource = new CancellationTokenSource();
             }
 
-            _token = _tokenSource.Token;
+            var tokenSource = _tokenSource;
+            var token = _token = tokenSource.Token;
 
             Task.Run(async () =>
             {
@@ -101,7 +103,7 @@ namespace Resto.Front.Api.ZennoRa.Helpers
                     _logger.Warn($"Action: {_actionName} exception", ex);
                 }
 
-                while (!_token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -109,7 +111,7 @@ namespace Resto.Front.Api.ZennoRa.Helpers
                         // the next delay. Cancellation during the delay throws and ends the loop,
                         // and any other exception from the delay, such as one for an interval
                         // below -1, ends it the same way.
-                        await Task.Delay(CheckInterval, _token);
+                        await Task.Delay(CheckInterval, token);
                     }
                     catch (Exception)
                     {
@@ -126,15 +128,17 @@ namespace Resto.Front.Api.ZennoRa.Helpers
                         _logger.Warn($"Action: {_actionName} exception", ex);
                     }
                 }
-            }, _token).ContinueWith(x =>
+            }, token).ContinueWith(x =>
             {
                 // Runs however the task ended, even if the token was cancelled before the body
-                // started. Until it finishes the flag stays 1, so a start right after a stop can
-                // still report that the action is already started.
-                _tokenSource?.Dispose();
+                // started. Only while its source is still current does it dispose and clear it and
+                // reset the flag; a stop that took the source has reset the flag itself.
                 _logger.Info($"Action: {_actionName} completed");
-                _tokenSource = null;
-                Interlocked.CompareExchange(ref _running, 0, 1);
+                if (Interlocked.CompareExchange(ref _tokenSource, null, tokenSource) == tokenSource)
+                {
+                    tokenSource.Dispose();
+                    Interlocked.CompareExchange(ref _running, 0, 1);
+                }
             });
         }
 
@@ -152,7 +156,8 @@ namespace Resto.Front.Api.ZennoRa.Helpers
             _logger.Info($"Action: {_actionName}");
             // Only requests cancellation and does not wait: a running action finishes first, and
             // the loop ends at its next delay.
-            _tokenSource?.Cancel();
+            Interlocked.Exchange(ref _tokenSource, null)?.Cancel();
+            Interlocked.Exchange(ref _running, 0);
         }
 
         public void Dispose()
