@@ -3,9 +3,9 @@
  * the returned token object. GetSales logs in again on every call, then downloads the beverage
  * sales export for one device and date range, sending that token as a bearer header. Send and Get
  * share URL joining and header setup: Send turns failures into a message in its error output,
- * while Get only returns null, which GetSales turns into the same no-connection message. Every request and response body written to the log first passes
- * through SanitizeForLog, which masks values under the key names in SensitiveFieldNames, matched
- * without regard to case.
+ * while Get only returns null, which GetSales turns into the same no-connection message. Every
+ * request and response body written to the log first passes through SanitizeForLog, which masks
+ * values under the key names in SensitiveFieldNames, matched without regard to case.
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
