@@ -1,7 +1,7 @@
 using System;
 
 namespace Resto.Front.Api.ZennoRa.Extensions {
-	public static class GuidExtensionscs {
+	public static class GuidExtensions {
 		public static string ToTrimString(this Guid orderId, int showCharsCount = 4) {
 			string str = orderId.ToString();
 			// Example: with 4, a Guid string of 36 characters becomes the first 4 chars, "..", and
