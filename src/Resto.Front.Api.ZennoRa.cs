@@ -288,8 +288,6 @@ namespace Resto.Front.Api.ZennoRa
 
         private void InitDevices()
         {
-            var pt = PluginContext.Operations.GetPaymentTypes();
-
             foreach (var device in Settings.Default.devices)
             {
                 // Each entry is "deviceId|paymentTypeName", with the same split rules, the same
@@ -402,9 +400,7 @@ namespace Resto.Front.Api.ZennoRa
                 // The range runs from the start day's midnight to the midnight after the end day,
                 // so the whole end day is covered. Example: from the 3rd to the 5th → 3rd 00:00 to
                 // 6th 00:00.
-                var handled = HandleSalesInRange(dateFrom.Value.Date, dateTo.Value.Date.AddDays(1), user);
-                var success = handled.Success;
-                var error = handled.Errors;
+                var (success, error, _) = HandleSalesInRange(dateFrom.Value.Date, dateTo.Value.Date.AddDays(1), user);
 
                 // The counts include only sales that reached an outcome; sales skipped as handled,
                 // in progress or already failed appear in neither number.
@@ -434,9 +430,7 @@ namespace Resto.Front.Api.ZennoRa
             try
             {
                 // From today's midnight up to the moment of the click.
-                var handled = HandleSalesInRange(DateTime.Now.Date, DateTime.Now, user);
-                var success = handled.Success;
-                var error = handled.Errors;
+                var (success, error, _) = HandleSalesInRange(DateTime.Now.Date, DateTime.Now, user);
 
                 ctx.viewManager.ShowOkPopup("Jaldaria", $"Заказов обработано: {success}, Ошибок: {error}");
             }
@@ -491,9 +485,7 @@ namespace Resto.Front.Api.ZennoRa
                 {
                     // Success=true only means the range was processed; sales that failed are
                     // counted in Errors.
-                    var handled = HandleSalesInRange(from, to, user);
-                    var success = handled.Success;
-                    var error = handled.Errors;
+                    var (success, error, _) = HandleSalesInRange(from, to, user);
 
                     result = JsonConvert.SerializeObject(new HandleSalesExtOperationResponse
                     {
@@ -1411,7 +1403,7 @@ namespace Resto.Front.Api.ZennoRa
 
                 // The table is found by comparing its number as text with the table setting, e.g.
                 // the setting "5" matches table 5.
-                var table = PluginContext.Operations.GetTables().FirstOrDefault(a => ((a.Number.ToString()) ?? "") == Settings.Default.table);
+                var table = PluginContext.Operations.GetTables().FirstOrDefault(a => (a.Number.ToString() ?? "") == Settings.Default.table);
                 var order = session.CreateOrder(table);
                 var orderGuest = session.AddOrderGuest("Гость1", order);
 

@@ -22,7 +22,7 @@ namespace Resto.Front.Api.ZennoRa
 
         private T data;
 
-        private readonly PluginLogger _logger = new PluginLogger($"Storage<{(typeof(T).Name)}>");
+        private readonly PluginLogger _logger = new PluginLogger($"Storage<{typeof(T).Name}>");
 
         private object lock_obj = new object();
 
@@ -127,8 +127,7 @@ namespace Resto.Front.Api.ZennoRa
 
         internal List<T> GetAllData()
         {
-            var data = storage.GetData();
-            return data;
+            return storage.GetData();
         }
 
         public void Sync(Guid orderId)

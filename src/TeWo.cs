@@ -25,7 +25,7 @@ namespace Resto.Front.Api.ZennoRa
         private static readonly PluginLogger _logger = new PluginLogger("TeWo");
 
         // Ключи, чьи значения не должны попадать в логи
-        private static readonly HashSet<string> SensitiveFieldNames = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> SensitiveFieldNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "password",
             "token",
@@ -75,8 +75,7 @@ namespace Resto.Front.Api.ZennoRa
                 {
                     return null;
                 }
-                var obj = JsonConvert.DeserializeObject<LoginResponse>(response);
-                return obj;
+                return JsonConvert.DeserializeObject<LoginResponse>(response);
             }
             catch (Exception ex)
             {
@@ -110,8 +109,7 @@ namespace Resto.Front.Api.ZennoRa
                 return null;
             }
 
-            var obj = JsonConvert.DeserializeObject<List<TewoSale>>(response);
-            return obj;
+            return JsonConvert.DeserializeObject<List<TewoSale>>(response);
         }
 
         private string Send(object request, string method, string path, string token, out string error)

@@ -27,8 +27,6 @@ namespace Resto.Front.Api.ZennoRa.Helpers
         private Action _action;
 
         private CancellationTokenSource _tokenSource;
-        
-        private CancellationToken _token;
 
         /// <summary>
         /// When false, the action also runs once immediately on start, before the first delay; the
@@ -89,7 +87,7 @@ namespace Resto.Front.Api.ZennoRa.Helpers
             }
 
             var tokenSource = _tokenSource;
-            var token = _token = tokenSource.Token;
+            var token = tokenSource.Token;
 
             Task.Run(async () =>
             {
