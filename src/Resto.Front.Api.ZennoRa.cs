@@ -1046,12 +1046,12 @@ namespace Resto.Front.Api.ZennoRa
                         return res;
                     }
 
-                    stage = SaleHandleStage.PaymentAdded;
+                    stage = SaleHandleStage.Paid;
                 }
 
-                // Stage can only be PaymentAdded here after PayOrder completed, because its
-                // failure returned above.
-                if (stage == SaleHandleStage.PaymentAdded)
+                // Stage can only be Paid here after PayOrder completed, because its failure
+                // returned above.
+                if (stage == SaleHandleStage.Paid)
                 {
                     _logger.InfoOrder($"Sale '{sale.id}' is handled successfully", order);
                     res = true;
@@ -1251,7 +1251,7 @@ namespace Resto.Front.Api.ZennoRa
                     try
                     {
                         PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(order.Id), true, user);
-                        errorStorageSale.Stage = SaleHandleStage.PaymentAdded;
+                        errorStorageSale.Stage = SaleHandleStage.Paid;
                     }
                     catch (PaymentActionFailedException ex)
                     {
@@ -1284,7 +1284,7 @@ namespace Resto.Front.Api.ZennoRa
                     }
                 }
 
-                if (errorStorageSale.Stage == SaleHandleStage.PaymentAdded)
+                if (errorStorageSale.Stage == SaleHandleStage.Paid)
                 {
                     _logger.InfoOrder($"Error sale '{sale.id}' is handled successfully", order);
                     res = true;

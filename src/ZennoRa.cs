@@ -787,11 +787,11 @@ namespace Resto.Front.Api.ZennoRa
 						return handled;
 					}
 					
-					saleHandleStage = SaleHandleStage.PaymentAdded;
+					saleHandleStage = SaleHandleStage.Paid;
 				}
 
 				
-				if (saleHandleStage == SaleHandleStage.PaymentAdded)
+				if (saleHandleStage == SaleHandleStage.Paid)
 				{
 					_logger.Info($"Sale '{sale.id}' is handled successfully. Order #{order.Number} - {order.Id}");
 					handled = true;
@@ -968,7 +968,7 @@ namespace Resto.Front.Api.ZennoRa
 					try
 					{
 						PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(order.Id), ignorePrintErrors: true, user);
-						errorStorageSale.Stage = SaleHandleStage.PaymentAdded;
+						errorStorageSale.Stage = SaleHandleStage.Paid;
 					}
 					catch (PaymentActionFailedException e)
 					{
@@ -1000,7 +1000,7 @@ namespace Resto.Front.Api.ZennoRa
 					}
 				}
 				
-				if (errorStorageSale.Stage == SaleHandleStage.PaymentAdded)
+				if (errorStorageSale.Stage == SaleHandleStage.Paid)
 				{
 					_logger.Info($"Error sale '{sale.id}' is handled successfully. Order #{order.Number} - {order.Id}");
 					handled = true;
